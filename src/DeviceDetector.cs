@@ -35,6 +35,7 @@ namespace DZRUpdater
 			{
 				IPEndPoint ep = new IPEndPoint(ip, PortNumber);
 				m_udpClient = new UdpClient(ep);
+				m_udpClient.EnableBroadcast = true;
 				// Receiving starts before the query is sent so an early reply is not missed.
 				m_udpClient.BeginReceive(new AsyncCallback(Received), null);
 				m_udpClient.MulticastLoopback = false;

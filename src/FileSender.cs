@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using ResultType = DZRUpdater.DeviceInfo.CommandStatus;
 
 namespace DZRUpdater
 {
