@@ -22,7 +22,6 @@ namespace DZRUpdater
 
 		IForm m_form;
 		DeviceDetector m_detector = new DeviceDetector();
-		bool m_disposed;
 		object m_lock = new object();
 
 		string m_networkInterfaceName = "";
@@ -233,11 +232,7 @@ namespace DZRUpdater
 
 		public void Dispose()
 		{
-			if(m_disposed)
-				return;
-
 			m_detector.Dispose();
-			m_disposed = true;
 		}
 	}
 }
