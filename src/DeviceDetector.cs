@@ -37,7 +37,7 @@ namespace DZRUpdater
 				m_udpClient = new UdpClient(ep);
 				m_udpClient.EnableBroadcast = true;
 				// Receiving starts before the query is sent so an early reply is not missed.
-				m_udpClient.BeginReceive(new AsyncCallback(Received), null);
+				m_udpClient.BeginReceive(new AsyncCallback(Received), m_udpClient);
 				m_udpClient.MulticastLoopback = false;
 			}
 			catch
@@ -68,10 +68,12 @@ namespace DZRUpdater
 			if(!ar.IsCompleted)
 				return;
 
+			// The socket this receive was started on, which a later SendRequest may have replaced.
+			UdpClient client = (UdpClient)ar.AsyncState;
 			try
 			{
 				IPEndPoint endP = null;
-				byte[] buf = m_udpClient.EndReceive(ar, ref endP);
+				byte[] buf = client.EndReceive(ar, ref endP);
 
 				YSDPPacket packet = new YSDPPacket();
 				if(packet.FromData(buf) && packet.IsResponse())
@@ -102,7 +104,7 @@ namespace DZRUpdater
 			// is closed. After that this call throws and the loop ends.
 			try
 			{
-				m_udpClient?.BeginReceive(new AsyncCallback(Received), null);
+				client.BeginReceive(new AsyncCallback(Received), client);
 			}
 			catch
 			{

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -399,8 +400,8 @@ namespace DZRUpdater
 
 		/// <summary>
 		/// Reads until the accumulated text ends with a newline, so a reply split across reads is
-		/// joined. Each Read waits at most timeout ms, and a timeout throws, which callers report
-		/// as Error_Timeout.
+		/// joined. Each Read waits at most timeout ms, and a timeout or a closed connection throws,
+		/// which callers report as Error_Timeout.
 		/// </summary>
 		string ReadResponse(NetworkStream stream, int timeout)
 		{
@@ -410,6 +411,8 @@ namespace DZRUpdater
 				byte[] buffer = new byte[BufferSize];
 				stream.ReadTimeout = timeout;
 				int cnt = stream.Read(buffer, 0, buffer.Length);
+				if(cnt == 0)
+					throw new EndOfStreamException();
 				if(cnt > 0)
 				{
 					string part = new ASCIIEncoding().GetString(buffer, 0, cnt);

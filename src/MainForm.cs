@@ -232,9 +232,11 @@ namespace DZRUpdater
 
             if (diag.ShowDialog() != DialogResult.OK)
             {
+                diag.Dispose();
                 return;
             }
             m_selectedNICName = diag.SelectedNICName;
+            diag.Dispose();
 
             m_buttonRefresh.Enabled = true;
             m_updateManager.SetNetworkInterfaceName(m_selectedNICName);
@@ -294,9 +296,11 @@ namespace DZRUpdater
             // and no detection runs.
             if (diag.ShowDialog() != DialogResult.OK)
             {
+                diag.Dispose();
                 return;
             }
             m_selectedNICName = diag.SelectedNICName;
+            diag.Dispose();
 
             m_buttonRefresh.Enabled = true;
             m_updateManager.SetNetworkInterfaceName(m_selectedNICName);

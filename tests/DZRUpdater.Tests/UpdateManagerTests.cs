@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using DeviceStub;
@@ -157,12 +159,25 @@ namespace DZRUpdater.Tests
 		[Fact]
 		public void UpdateReportsACommandErrorAndADeviceThatIsGone()
 		{
-			Detect("127.0.0.2,DZR-1,1,A,V1.0.0,00:00:00:00:00:02", "127.0.0.3,DZR-1,2,B,V1.0.0,00:00:00:00:00:03");
+			Detect("127.0.0.2,DZR-1,1,A,V1.0.0,00:00:00:00:00:02", "127.0.0.3,DZR-1,2,B,V1.0.0,00:00:00:00:00:03",
+				"127.0.0.4,DZR-1,3,C,V1.0.0,00:00:00:00:00:04");
 			m_devices[0].FailCommand = "SITE apply progphase1";
 			m_devices[1].Dispose();
+			// A peer that closes the control connection in the middle of its greeting.
+			m_devices[2].Dispose();
+			TcpListener peer = new TcpListener(IPAddress.Parse("127.0.0.4"), 21);
+			peer.Start();
+			peer.BeginAcceptTcpClient(ar =>
+			{
+				TcpClient client = peer.EndAcceptTcpClient(ar);
+				client.GetStream().Write(Encoding.ASCII.GetBytes("22"), 0, 2);
+				client.Close();
+			}, null);
 
 			Assert.Equal(DeviceInfo.DeviceStatus.Error_Command, Update(false, MakeImage("V123"), "00:00:00:00:00:02"));
+			peer.Stop();
 			Assert.Equal(DeviceInfo.DeviceStatus.Error_Timeout, m_form.Devices.Single(d => d.MacAddress == "00:00:00:00:00:03").Status);
+			Assert.Equal(DeviceInfo.DeviceStatus.Error_Timeout, m_form.Devices.Single(d => d.MacAddress == "00:00:00:00:00:04").Status);
 			Assert.True(m_manager.HasError());
 			Assert.False(m_manager.HasRebootDevice());
 		}
