@@ -122,7 +122,7 @@ namespace DZRUpdater
                     {
                         // Alternates the status text with an empty string every 500 ms, giving one
                         // on/off cycle per second.
-                        item.SubItems[5].Text = m_blinkOn ? DeviceInfo.ToString(DeviceInfo.DeviceStatus.Updating) : "";
+                        item.SubItems[ColumnStatus].Text = m_blinkOn ? DeviceInfo.ToString(DeviceInfo.DeviceStatus.Updating) : "";
                     }
                 }
             }
@@ -371,7 +371,7 @@ namespace DZRUpdater
                 ListViewItem item = m_listViewDeviceInfo.Items[i];
                 if ((item.Tag as string) == info.MacAddress)
                 {
-                    item.SubItems[5].Text = DeviceInfo.ToString(info.Status);
+                    item.SubItems[ColumnStatus].Text = DeviceInfo.ToString(info.Status);
                     break;
                 }
             }
