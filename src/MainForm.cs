@@ -26,8 +26,8 @@ namespace DZRUpdater
         private const int HDF_SORTDOWN = 0x0200;
       
         private const int LVM_GETHEADER = 0x101F;
-        private const uint HDM_GETITEM = 0x120B;
-        private const uint HDM_SETITEM = 0x120C;
+        private const int HDM_GETITEM = 0x120B;
+        private const int HDM_SETITEM = 0x120C;
      
         private IUpdateManager m_updateManager;
         private System.Windows.Forms.Timer m_blinkTimer = new System.Windows.Forms.Timer();
@@ -434,9 +434,9 @@ namespace DZRUpdater
             var header = SendMessageEx(handle, LVM_GETHEADER, IntPtr.Zero, ref item);
             var hcol = new IntPtr(col);
             item.mask = HDI_FORMAT;
-            SendMessageEx(header, (int)HDM_GETITEM, hcol, ref item);
+            SendMessageEx(header, HDM_GETITEM, hcol, ref item);
             item.fmt &= ~(HDF_SORTUP | HDF_SORTDOWN);
-            SendMessageEx(header, (int)HDM_SETITEM, hcol, ref item);
+            SendMessageEx(header, HDM_SETITEM, hcol, ref item);
         }
 
         private static void SetSortMark(IntPtr handle, int col, bool asc)
@@ -445,7 +445,7 @@ namespace DZRUpdater
             var header = SendMessageEx(handle, LVM_GETHEADER, IntPtr.Zero, ref item);
             var hcol = new IntPtr(col);
             item.mask = HDI_FORMAT;
-            SendMessageEx(header, (int)HDM_GETITEM, hcol, ref item);
+            SendMessageEx(header, HDM_GETITEM, hcol, ref item);
             if (asc)
             {
                 // The opposite flag is cleared first so a column never carries both arrows.
@@ -457,7 +457,7 @@ namespace DZRUpdater
                 item.fmt &= ~HDF_SORTUP;
                 item.fmt |= HDF_SORTDOWN;
             }
-            SendMessageEx(header, (int)HDM_SETITEM, hcol, ref item);
+            SendMessageEx(header, HDM_SETITEM, hcol, ref item);
         }
       
         /// <summary>
