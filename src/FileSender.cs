@@ -41,7 +41,7 @@ namespace DZRUpdater
 		const string CommandStor = "STOR DZR_PROG.BIN\r\n";
 		const string CommandSite1 = "SITE apply progphase1\r\n";
 		const string CommandSite2 = "SITE apply progphase2\r\n";
-		const string CommandSite3 = "SITE apply rebootwait {0}\r\n";
+		const string CommandSiteReboot = "SITE apply rebootwait {0}\r\n";
 
 		internal event FinishedEventHandler Finished;
 		internal delegate void FinishedEventHandler(string macAddress, ResultType type);
@@ -380,7 +380,7 @@ namespace DZRUpdater
 			bool ret = true;
 			try
 			{
-				string cmd = string.Format(CommandSite3, RebootTime);
+				string cmd = string.Format(CommandSiteReboot, RebootTime);
 				SendData(cmd);
 				string s = ReadResponse(m_controlStream);
 				if(!s.StartsWith("200"))
