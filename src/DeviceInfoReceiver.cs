@@ -76,8 +76,7 @@ namespace DZRUpdater
             // A single Read is taken as the whole reply; a reply split over several TCP segments
             // or longer than 1024 bytes is cut short. A timeout after 5000 ms throws IOException.
             int readDataSize = ns.Read(receiveData, 0, receiveData.Length);
-            var reply = ascEncoding.GetString(receiveData, 0, readDataSize);
-            return reply;
+            return ascEncoding.GetString(receiveData, 0, readDataSize);
         }
 
         void CheckReply(string reply)
