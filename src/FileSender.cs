@@ -413,11 +413,8 @@ namespace DZRUpdater
 				int cnt = stream.Read(buffer, 0, buffer.Length);
 				if(cnt == 0)
 					throw new EndOfStreamException();
-				if(cnt > 0)
-				{
-					string part = new ASCIIEncoding().GetString(buffer, 0, cnt);
-					response += part;
-				}
+				string part = new ASCIIEncoding().GetString(buffer, 0, cnt);
+				response += part;
 			}
 
 			return response;
